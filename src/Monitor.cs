@@ -38,7 +38,7 @@ namespace Jalrerel.Monitor {
         /// Costruttore
         /// </summary>
         public Monitor() {
-            _cpuCounter = new PerformanceCounter("Processor Information", "% Processor Time", "_Total");
+            _cpuCounter = new PerformanceCounter("Processor", "% Processor Time", "_Total");
             Settings = new Settings();
             CurrentSnapshot = null;
             Running = false;
@@ -305,7 +305,7 @@ namespace Jalrerel.Monitor {
                 }
             }
 
-            _cpuCounter = new PerformanceCounter("Processor Information", "% Processor Time", "_Total");
+            _cpuCounter = new PerformanceCounter("Processor", "% Processor Time", "_Total");
             // The first NextValue of a new counter always returns 0, so it is read once now to
             // start the next measuring interval.
             _cpuCounter.NextValue();
