@@ -26,14 +26,14 @@ namespace Jalrerel.Monitor {
                     // Only the file name is used: the timestamp is the minute count in the name
                     // multiplied by ticks per minute, and the returned logs have empty snapshot
                     // lists.
-                    FileStream fs = File.OpenRead(f);
-                    Model.Log l = new Model.Log();
-                    l.Snapshots = new List<Model.Snapshot>();
-                    // Any file in the folder whose name, after removing "sys" and "proc", is not a
-                    // number makes long.Parse throw and stops the whole listing.
-                    l.TimeStamp = new DateTime(TimeSpan.TicksPerMinute * long.Parse(Path.GetFileNameWithoutExtension(f).Replace("sys", string.Empty).Replace("proc", string.Empty)));
-                    fs.Close();
-                    logs.Add(l);
+                    using (FileStream fs = File.OpenRead(f)) {
+                        Model.Log l = new Model.Log();
+                        l.Snapshots = new List<Model.Snapshot>();
+                        // Any file in the folder whose name, after removing "sys" and "proc", is not a
+                        // number makes long.Parse throw and stops the whole listing.
+                        l.TimeStamp = new DateTime(TimeSpan.TicksPerMinute * long.Parse(Path.GetFileNameWithoutExtension(f).Replace("sys", string.Empty).Replace("proc", string.Empty)));
+                        logs.Add(l);
+                    }
                 }
             }
             return logs;
@@ -69,10 +69,8 @@ namespace Jalrerel.Monitor {
             // Must match Monitor.GetLogFileName: the timestamp becomes whole minutes, so any time
             // within that minute finds the same file.
             string fName = (timeStamp.Ticks / TimeSpan.TicksPerMinute).ToString() + ".lix";
-            FileStream fs = File.OpenRead(logPath + '\\' + fName);
-            Model.Log l = Monitor.Load(fs);
-            fs.Close();
-            return l;
+            using (FileStream fs = File.OpenRead(logPath + '\\' + fName))
+                return Monitor.Load(fs);
         }
 
         /// <summary>

@@ -105,9 +105,8 @@ namespace Jalrerel.Monitor {
             // When no saved settings file exists, the SysMon defaults are returned unchanged.
             if (File.Exists(p + "\\JalrerelSysMon.xml")) {
                 XmlSerializer s = new XmlSerializer(typeof(Settings));
-                FileStream fs = File.OpenRead(p + "\\JalrerelSysMon.xml");
-                settings = (Settings)s.Deserialize(fs);
-                fs.Close();
+                using (FileStream fs = File.OpenRead(p + "\\JalrerelSysMon.xml"))
+                    settings = (Settings)s.Deserialize(fs);
             }
             return settings;
         }
@@ -204,6 +203,7 @@ namespace Jalrerel.Monitor {
         /// <summary>
         /// Avvia il monitor
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Start() {
             if (!Running) {
                 // Resetting the baseline makes the first snapshot only record per-process CPU
@@ -221,6 +221,7 @@ namespace Jalrerel.Monitor {
         /// <summary>
         /// Arresta il monitor
         /// </summary>
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Stop() {
             if (Running) {
                 // A tick already running can still finish, but it will not re-arm because Running
@@ -260,8 +261,9 @@ namespace Jalrerel.Monitor {
                 int[] keys = new int[_lastProcessCPUTimes.Keys.Count];
                 _lastProcessCPUTimes.Keys.CopyTo(keys, 0);
                 foreach (int pid in keys) {
+                    Process process = null;
                     try {
-                        Process process = Process.GetProcessById(pid);
+                        process = Process.GetProcessById(pid);
                         string pName = process.ProcessName;
                         long pMemory = process.WorkingSet64;
                         process.Close();
@@ -285,6 +287,12 @@ namespace Jalrerel.Monitor {
                     catch (ArgumentException) {
                         // GetProcessById throws ArgumentException once the process has exited;
                         // those ids are dropped after the loop.
+                        _removalList.Add(pid);
+                    }
+                    catch (InvalidOperationException) {
+                        // The process exited after GetProcessById found it, so its name or memory
+                        // cannot be read; it is dropped as well.
+                        process.Close();
                         _removalList.Add(pid);
                     }
                 }
@@ -329,7 +337,13 @@ namespace Jalrerel.Monitor {
                 // snapshot appended.
                 if (File.Exists(fileName)) {
                     fs = File.OpenRead(fileName);
-                    snapshots = Monitor.Load(fs).Snapshots;
+                    try {
+                        snapshots = Monitor.Load(fs).Snapshots;
+                    }
+                    catch (Exception) {
+                        // A corrupt or truncated log cannot be read; it is replaced by a new log
+                        // that starts with this snapshot.
+                    }
                     fs.Close();
                 }
                 snapshots.Add(CurrentSnapshot);
@@ -337,9 +351,10 @@ namespace Jalrerel.Monitor {
                 // not saved.
                 for (int tries = 0; tries < 4; ++tries) {
                     try {
-                        fs = new FileStream(fileName, FileMode.Create, FileAccess.Write, FileShare.Read);
-                        Monitor.Save(fs, new Log() { Snapshots = snapshots, TimeStamp = now });
-                        fs.Close();
+                        // The stream is closed even when Save fails, so the next try can open the
+                        // file again.
+                        using (fs = new FileStream(fileName, FileMode.Create, FileAccess.Write, FileShare.Read))
+                            Monitor.Save(fs, new Log() { Snapshots = snapshots, TimeStamp = now });
                     }
                     catch (IOException) {
                         Thread.Sleep(100);
@@ -349,10 +364,13 @@ namespace Jalrerel.Monitor {
                 }
             }
             // The timer that just fired is replaced by a new one-shot timer unless Stop was called
-            // meanwhile.
-            Timer.Dispose();
-            if (Running)
-                Timer = new System.Threading.Timer(Monitor_Ticks, null, 700 + Settings.Interval * 1000, -1);
+            // meanwhile; the lock Start and Stop hold keeps Stop from running between the check
+            // and the new timer.
+            lock (this) {
+                Timer.Dispose();
+                if (Running)
+                    Timer = new System.Threading.Timer(Monitor_Ticks, null, 700 + Settings.Interval * 1000, -1);
+            }
         }
     }
 

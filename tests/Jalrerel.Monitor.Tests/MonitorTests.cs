@@ -37,9 +37,17 @@ namespace Jalrerel.Monitor.Tests {
             Assert.True((double)monitor.TakeSnapshot().Get(EntityType.System, 0, "cpu") > 0);
         }
 
-        [Fact]
-        public void StartRaisesSnapshotChangedAndSavesTheLog() {
+        [Theory]
+        [InlineData(false)]
+        [InlineData(true)]
+        public void StartRaisesSnapshotChangedAndSavesTheLog(bool corruptLogs) {
             string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            if (corruptLogs) {
+                Directory.CreateDirectory(dir);
+                long minute = Monitor.GetTotalMinutes(DateTime.Now);
+                for (long m = minute; m < minute + 2; m++)
+                    File.WriteAllText(Path.Combine(dir, m + ".lix"), "not a log");
+            }
             Monitor monitor = new Monitor() { Settings = new Settings() { Interval = 0, SaveLog = true, LogPath = dir } };
             Snapshot seen = null;
             bool runningSeen = false;
@@ -54,10 +62,13 @@ namespace Jalrerel.Monitor.Tests {
             bool saved = false;
             while (!saved && watch.Elapsed < TimeSpan.FromSeconds(60)) {
                 Thread.Sleep(100);
-                try {
-                    saved = seen != null && LogBrowser.GetLogs(dir).Exists(l => LogBrowser.LoadSnapshots(dir, l.TimeStamp).Snapshots.Exists(s => s.TimeStamp == seen.TimeStamp));
-                }
-                catch (Exception) { }
+                // A log being written, or the untouched corrupt one of the next minute, does not load yet.
+                saved = seen != null && LogBrowser.GetLogs(dir).Exists(l => {
+                    try {
+                        return LogBrowser.LoadSnapshots(dir, l.TimeStamp).Snapshots.Exists(s => s.TimeStamp == seen.TimeStamp);
+                    }
+                    catch (Exception) { return false; }
+                });
             }
             monitor.Stop();
 
