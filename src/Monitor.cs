@@ -84,9 +84,9 @@ namespace Jalrerel.Monitor {
         }
 
         public static long GetTotalMinutes(DateTime dt) {
-            // Whole minutes since 0001-01-01: 60 * 10,000,000 ticks per minute, so every snapshot
-            // taken in the same clock minute maps to the same value and the same file.
-            return dt.Ticks / (60 * 10000000);
+            // Whole minutes since 0001-01-01, so every snapshot taken in the same clock minute maps
+            // to the same value and the same file.
+            return dt.Ticks / TimeSpan.TicksPerMinute;
         }
 
         private string GetLogFileName(DateTime dt) {
@@ -214,7 +214,7 @@ namespace Jalrerel.Monitor {
                 Running = true;
                 // One-shot timer (period -1): Monitor_Ticks re-arms it after each tick, so ticks
                 // never overlap. With the default Interval of 0 it fires every 700 ms.
-                Timer = new System.Threading.Timer(Monitor_Ticks, null, 700 + Settings.Interval * 1000, -1);
+                Timer = new System.Threading.Timer(Monitor_Ticks, null, 700 + Settings.Interval * 1000, Timeout.Infinite);
             }
         }
 
@@ -369,7 +369,7 @@ namespace Jalrerel.Monitor {
             lock (this) {
                 Timer.Dispose();
                 if (Running)
-                    Timer = new System.Threading.Timer(Monitor_Ticks, null, 700 + Settings.Interval * 1000, -1);
+                    Timer = new System.Threading.Timer(Monitor_Ticks, null, 700 + Settings.Interval * 1000, Timeout.Infinite);
             }
         }
     }
