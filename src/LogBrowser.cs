@@ -104,7 +104,7 @@ namespace Jalrerel.Monitor {
             /// <param name="logPath">Percosoro dei log</param>
             /// <returns>Snapshot trovato</returns>
             public Model.Snapshot LoadSnapshot(string logPath) {
-                Model.Log l = Jalrerel.Monitor.LogBrowser.LoadSnapshots(logPath, _logDateTime);
+                Model.Log l = LoadSnapshots(logPath, _logDateTime);
                 foreach (Model.Snapshot s in l.Snapshots) {
                     // Exact DateTime match; null when no snapshot in the log has that time.
                     if (s.TimeStamp.Equals(_snapshotDateTime))

@@ -247,10 +247,9 @@ namespace Jalrerel.Monitor {
             eMachine.Properties.Add("memory", tpmp);
             // The counter in use is disposed here and replaced at the end of the method, so the
             // next NextValue reads CPU use over the interval between two snapshots.
-            PerformanceCounter performanceCounter = _cpuCounter;
-            double pCPU = performanceCounter.NextValue();
+            double pCPU = _cpuCounter.NextValue();
             eMachine.Properties.Add("cpu", pCPU);
-            performanceCounter.Dispose();
+            _cpuCounter.Dispose();
             _removalList.Clear();
 
             // Per-process CPU share is (CPU ticks used since last check) / (wall ticks since last

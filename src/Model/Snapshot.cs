@@ -40,8 +40,7 @@ namespace Jalrerel.Monitor.Model {
                     // index counts only entities of the given type, so System index 0 is the
                     // machine entity.
                     if (i == index) {
-                        object o = e.Properties[property];
-                        return o;
+                        return e.Properties[property];
                     }
                     i++;
                 }
