@@ -26,7 +26,7 @@ namespace Jalrerel.Monitor {
     public class Monitor {
         private PerformanceCounter _cpuCounter;
         private Dictionary<int, long> _lastProcessCPUTimes = new Dictionary<int, long>();
-        private EventHandler SnapshotChangedEventHandler;
+        private EventHandler _snapshotChanged;
         private long _lastCheck;
         private List<int> _removalList = new List<int>();
         private Settings _settings;
@@ -65,9 +65,9 @@ namespace Jalrerel.Monitor {
         /// </summary>
         public event EventHandler SnapshotChanged {
             [MethodImpl(MethodImplOptions.Synchronized)]
-            add { SnapshotChangedEventHandler += value; }
+            add { _snapshotChanged += value; }
             [MethodImpl(MethodImplOptions.Synchronized)]
-            remove { SnapshotChangedEventHandler -= value; }
+            remove { _snapshotChanged -= value; }
         }
 
         private System.Threading.Timer Timer {
@@ -272,13 +272,13 @@ namespace Jalrerel.Monitor {
                         // dividing by the core count.
                         pCPU = (pCurrent - pLast) * 100 / (DateTime.Now.Ticks - _lastCheck);
                         pCPU /= Environment.ProcessorCount;
-                        DateTime pStarTime = ProcessCPUUtil.GetStartTime(pid);
+                        DateTime pStartTime = ProcessCPUUtil.GetStartTime(pid);
                         Entity e = new Entity() { Type = EntityType.Process, ID = pid.ToString(), Name = pName };
                         e.Properties.Add("cpu", pCPU);
                         // Integer percentage of total physical memory: 800 MB of 16 GB gives (800
                         // * 100) / 16384 = 4.
                         e.Properties.Add("memory", (double)((pMemory * 100) / (long)ci.Info.TotalPhysicalMemory));
-                        e.Properties.Add("startTime", pStarTime);
+                        e.Properties.Add("startTime", pStartTime);
                         snapshot.Observations.Add(e);
                         _lastProcessCPUTimes[pid] = pCurrent;
 
@@ -323,8 +323,8 @@ namespace Jalrerel.Monitor {
 
         private void Monitor_Ticks(object state) {
             CurrentSnapshot = TakeSnapshot();
-            if (SnapshotChangedEventHandler != null)
-                SnapshotChangedEventHandler(this, EventArgs.Empty);
+            if (_snapshotChanged != null)
+                _snapshotChanged(this, EventArgs.Empty);
             if (Settings.SaveLog) {
                 if (!Directory.Exists(Settings.LogPath))
                     Directory.CreateDirectory(Settings.LogPath);
@@ -375,7 +375,7 @@ namespace Jalrerel.Monitor {
 
     public class ProcessCPUUtil {
 
-        static DateTime proc_creation_time = DateTime.MinValue;
+        static DateTime _bootTime = DateTime.MinValue;
         public static long GetTickCount(int id) {
             int flags = NativeMethods.PROCESS_QUERY_INFORMATION;
             IntPtr hProcess = NativeMethods.OpenProcess(flags, false, id);
@@ -424,15 +424,15 @@ namespace Jalrerel.Monitor {
             else {
                 // When a process cannot be opened, the system boot time is reported instead; it is
                 // fetched from WMI once and cached for all later calls.
-                if (proc_creation_time.Equals(DateTime.MinValue)) {
+                if (_bootTime.Equals(DateTime.MinValue)) {
                     System.Management.SelectQuery Sq = new System.Management.SelectQuery("SELECT * FROM Win32_OperatingSystem");
                     System.Management.ManagementObjectSearcher Mos = new System.Management.ManagementObjectSearcher(Sq);
                     foreach (System.Management.ManagementObject Mo in Mos.Get()) {
-                        proc_creation_time = System.Management.ManagementDateTimeConverter.ToDateTime(Mo["LastBootUpTime"].ToString());
+                        _bootTime = System.Management.ManagementDateTimeConverter.ToDateTime(Mo["LastBootUpTime"].ToString());
                         break;
                     }
                 }
-                return proc_creation_time;
+                return _bootTime;
             }
         }
 
